@@ -1,0 +1,3 @@
+namespace BrameZo;
+
+internal sealed record DownloadProgress(long BytesDownloaded, long TotalBytes, int FilesCompleted, int TotalFiles);
