@@ -65,6 +65,21 @@ public sealed class DownloaderTests : IDisposable
     }
 
     [Fact]
+    public async Task CancellingMidFileEndsTheDownloadWithoutCountingAFailedAttempt()
+    {
+        var (size, sha) = _server.Serve("big.bin", new string('x', 1_000_000));
+        using var cts = new CancellationTokenSource();
+        var asked = new List<string>();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new Downloader(_http).DownloadAllAsync(
+            [(_server.BaseUrl + "big.bin", Path.Combine(_install.Root, "big.bin"), size, sha)],
+            _ => cts.Cancel(), new PauseController(), (url, _) => { asked.Add(url); return Task.FromResult(false); }, cts.Token));
+
+        Assert.Empty(asked);
+        Assert.Single(_server.Requests);
+    }
+
+    [Fact]
     public async Task BlockedDestinationRejectsTheInstallLocationWithoutRetry()
     {
         var (size, sha) = _server.Serve("a.txt", "content");
