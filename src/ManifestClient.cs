@@ -27,13 +27,13 @@ internal sealed class ManifestClient
     {
         get
         {
-            string? handOff = Environment.GetEnvironmentVariable("CYVEVIK_MANIFEST_BASE_URL");
-            if (string.IsNullOrEmpty(handOff))
+            string? overrideUrl = Environment.GetEnvironmentVariable("CYVEVIK_MANIFEST_BASE_URL");
+            if (string.IsNullOrEmpty(overrideUrl))
             {
                 return DefaultBaseUrl;
             }
 
-            return handOff.EndsWith('/') ? handOff : handOff + '/';
+            return overrideUrl.EndsWith('/') ? overrideUrl : overrideUrl + '/';
         }
     }
 
