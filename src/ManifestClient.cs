@@ -52,9 +52,8 @@ internal sealed class ManifestClient
         string url = BaseUrl + vault + "/" + VersionManifestFileName;
         await using Stream stream = await _http.GetStreamAsync(url, ct);
         // A JSON "null" body deserializes to null and is turned into an exception here.
-        VersionManifest manifest = await JsonSerializer.DeserializeAsync<VersionManifest>(stream, cancellationToken: ct)
+        return await JsonSerializer.DeserializeAsync<VersionManifest>(stream, cancellationToken: ct)
             ?? throw new InvalidOperationException($"Failed to parse {url}");
-        return manifest;
     }
 
     // gameManifestUrl is a full URL, fetched as-is.
