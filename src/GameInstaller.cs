@@ -92,7 +92,7 @@ internal sealed class GameInstaller
                 ct);
 
             // Record each downloaded file's size/timestamp into the same index persisted below.
-            foreach (var (url, destPath, size, sha256, relativePath) in toDownload)
+            foreach (var (_, destPath, _, sha256, relativePath) in toDownload)
             {
                 // Reads the length and timestamp after the download, so the next run's cheap
                 // size+timestamp check matches this exact file.
